@@ -148,7 +148,7 @@ namespace RalriRa
             }
 
             int incoming_end = incoming.IndexOf(((char)03).ToString());
-            incoming_value = Convert.ToDouble(incoming.Substring(incoming_start + 3, incoming_end - (incoming_start + 3)).Replace(".", ","));
+            incoming_value = Convert.ToDouble(incoming.Substring(incoming_start + 3, incoming_end - (incoming_start + 3)).Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
 
             // Counted once the value parses, even when the code matches no branch below.
             indata_count++;

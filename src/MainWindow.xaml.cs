@@ -994,8 +994,8 @@ namespace RalriRa
                 return;
             }
             int end = incoming.IndexOf(((char)0x03).ToString());
-            string convertincomingdata = incoming.Substring(start + 3, end - (start + 3)).Replace(".", ",");
-            outgoingdatafloat = Convert.ToDouble(convertincomingdata);
+            string convertincomingdata = incoming.Substring(start + 3, end - (start + 3));
+            outgoingdatafloat = Convert.ToDouble(convertincomingdata.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
 
             if (incoming.StartsWith(((char)0x02).ToString() + "PV"))
             {

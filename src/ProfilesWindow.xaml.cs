@@ -536,9 +536,9 @@ namespace RalriRa
             if (MessageBox.Show("En: Preheating is a software function. When it is turned on, the profile you selected will be renamed, configured, and hidden.\n\nRU: Преднагрев - это программная функция. При ее включении, выбранный вами профиль будет переименован, настроен и скрыт.", "Are you shure?", MessageBoxButton.YesNo, MessageBoxImage.Question)== MessageBoxResult.Yes)
             {
             SetProfileStart?.Invoke(this, EventArgs.Empty);
-                // This branch follows the saved preheatProfile setting. The new combo choice is
-                // stored only after the writes.
-                if (Properties.Settings.Default.preheatProfile == 0)
+                // This branch follows the profile chosen in the combo, which is stored as
+                // preheatProfile after the writes.
+                if (comboBox_preheat_profile.SelectedIndex == 0)
                 {
                     Properties.Settings.Default.prof0name = "Only Bottom (20 min)";
                     System.Threading.Thread.Sleep(100);
@@ -546,7 +546,7 @@ namespace RalriRa
                     port.DiscardInBuffer();
                     port.Write(EOT + "0011" + STX + "ch0" + ETX + GetCheckByte("ch0" + ETX));
                 }
-                if (Properties.Settings.Default.preheatProfile == 1)
+                if (comboBox_preheat_profile.SelectedIndex == 1)
                 {
                     Properties.Settings.Default.prof9name = "Only Bottom (20 min)";
                     System.Threading.Thread.Sleep(100);
