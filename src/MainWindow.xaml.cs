@@ -855,10 +855,10 @@ namespace RalriRa
         /// <summary>
         /// Draws the selected profile as a line and a filled polygon. Each step with a rate above 0
         /// ramps from the last temperature to its target at rate °/s, then holds for its time. A
-        /// rate of 0 sets the total time to that step's time; it does not add to it. A rate of
-        /// -0.01 closes the polygon and returns. For example, with a start of 20°, rate 1, target
-        /// 120 and hold 60: the ramp ends at 100 s and the hold ends at 160 s, so x = 260 and x =
-        /// 380.
+        /// rate of 0 holds the last temperature for that step's time, added to the total time. A
+        /// rate of -0.01 closes the polygon and ends the loop. For example, with a start of 20°,
+        /// rate 1, target 120 and hold 60: the ramp ends at 100 s and the hold ends at 160 s, so
+        /// x = 260 and x = 380.
         /// </summary>
         private void CreateProfile()
         {
@@ -895,18 +895,17 @@ namespace RalriRa
                     else if (profileArray[0, i] == -0.01)
                     {
                         polyGon_profile.Points.Add(new System.Windows.Point((2 * TotalTimeProfile) + 60, 40));
-                        return;
+                        break;
                     }
                     else if (profileArray[0, i] == 0)
                     {
-                        TotalTimeProfile = profileArray[2, i];
+                        TotalTimeProfile += profileArray[2, i];
                         polyLine_profile.Points.Add(new System.Windows.Point((2 * TotalTimeProfile) + 60, (thisPointTemp * 2) + 40));
 
                         polyGon_profile.Points.Add(new System.Windows.Point((2 * TotalTimeProfile) + 60, (thisPointTemp * 2) + 40));
                     }
                 }
-                // This line is reached only when no step has rate -0.01. When a -0.01 step returns
-                // early, profile_width is left at its earlier value.
+                // Records the profile's width for every profile, whether or not it ends with -0.01.
                 profile_width = 2 * TotalTimeProfile;
             }
         }
