@@ -32,6 +32,10 @@ namespace RalriRa
         bool have_connection = false;
         public int no_answer = 5; // количество циклов ответов, больше которого будет выведен аларм что нет ответа
         int cycle_without_answer = 0;
+        int plot_run = 0; // номер текущего цикла графика, старый цикл по нему завершается
+        int preheat_run = 0; // номер текущего цикла преднагрева
+        // Части ответа комбинатора, пока не пришли ETX и BCC
+        System.Collections.Generic.List<byte> reply_buffer = new System.Collections.Generic.List<byte>();
 
         public SerialPort port = new SerialPort();
 
@@ -543,7 +547,7 @@ namespace RalriRa
                             CreateProfile();
                         }
                     }
-                    else
+                    else if (i == 4)
                     {
                         getProfiles();
                         MessageBox.Show("Error! Can't switch profile!", "Alert", MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -556,8 +560,9 @@ namespace RalriRa
         #region Методы взаимодействия с комбинатором
 
         /// <summary>
-        /// Opens the port as 19200 baud, 7 data bits, even parity, 1 stop bit, no handshake. Each
-        /// call to Connect adds Receiver to DataReceived again.
+        /// Opens the port as 19200 baud, 7 data bits, even parity, 1 stop bit, no handshake.
+        /// Receiver is removed before it is added, so it stays subscribed once however often
+        /// Connect is called.
         /// </summary>
         private void Connect()
         {
@@ -572,6 +577,7 @@ namespace RalriRa
                 port.WriteTimeout = 50;
                 port.ReadTimeout = 50;
 
+                port.DataReceived -= Receiver;
                 port.DataReceived += Receiver;
 
                 try
@@ -712,6 +718,8 @@ namespace RalriRa
                 {
                     getProfiles();
                     MessageBox.Show("Error! Can't switch profile!", "Alert", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    writing_request = false;
+                    return;
                 }
 
                 write_ok = false;
@@ -748,9 +756,12 @@ namespace RalriRa
             polyLine_sp.Points.Clear();
             p_time = 0;
             DateTime starttime = DateTime.Now;
+            int this_run = ++plot_run;
 
             for (int i = 0; i < 3600; i++)
             {
+                // Начат новый график, старый цикл в него не рисует
+                if (this_run != plot_run) { return; }
                 if (running == false)
                 {
                     i = 3600;
@@ -776,6 +787,7 @@ namespace RalriRa
             {
                 preheating = true;
                 writing_request = true;
+                int this_preheat = ++preheat_run;
 
                 Thread.Sleep(50);
 
@@ -800,10 +812,13 @@ namespace RalriRa
                         write_ok = false;
                         i = 5;
                     }
-                    else
+                    else if (i == 4)
                     {
                         getProfiles();
                         MessageBox.Show("Error! Can't switch profile!", "Alert", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                        writing_request = false;
+                        preheating = false;
+                        return;
                     }
                 }
 
@@ -840,9 +855,9 @@ namespace RalriRa
                         return;
                     }
                     await Task.Delay(1000);
-                    // Stop, the lost-connection disconnect or a controller stop clear preheating,
-                    // and that ends the wait loop.
-                    if (!preheating) { i = 3600; }
+                    // Stop and Disconnect (also on a lost connection) clear preheating, and a newer
+                    // preheat replaces this one; either ends the wait loop.
+                    if (!preheating || this_preheat != preheat_run) { i = 3600; }
                 }
 
             }
@@ -944,9 +959,9 @@ namespace RalriRa
         #region Чтение
         /// <summary>
         /// This runs on the SerialPort worker thread, not the UI thread, and it shares the flag
-        /// fields with the UI code without any locking. It reads only what BytesToRead reports at
-        /// that moment. If a reply comes in several pieces, each piece is judged alone and fails
-        /// the STX or check byte test.
+        /// fields with the UI code without any locking. It reads what BytesToRead reports at that
+        /// moment. A reply that begins with STX is kept in reply_buffer until its ETX and check
+        /// byte are in, so a reply that comes in several pieces is judged whole.
         /// </summary>
         public void Receiver(object sender, SerialDataReceivedEventArgs e)
         {
@@ -963,6 +978,17 @@ namespace RalriRa
                 int bytes = ((SerialPort)sender).BytesToRead;
                 byte[] buffer = new byte[bytes];
                 port.Read(buffer, 0, bytes);
+
+                reply_buffer.AddRange(buffer);
+                int etx = reply_buffer.IndexOf(0x03);
+                if (reply_buffer.Count > 0 && reply_buffer[0] == 0x02 && (etx < 0 || reply_buffer.Count < etx + 2))
+                {
+                    reading_answer = false;
+                    return;
+                }
+                buffer = reply_buffer.ToArray();
+                bytes = buffer.Length;
+                reply_buffer.Clear();
 
                 reading_answer = false;
 
@@ -1074,6 +1100,7 @@ namespace RalriRa
         {
             client_running = false;
             running = false;
+            preheating = false;
             p_time = 0;
 
             if (port.IsOpen)

@@ -25,6 +25,7 @@ namespace RalriRa
             InitializeComponent();
             this.port = port;
             System.Windows.Media.CompositionTarget.Rendering += CompositionTarget_Rendering;
+            this.Closed += (sender, e) => System.Windows.Media.CompositionTarget.Rendering -= CompositionTarget_Rendering;
 
             checkBox_preheat.IsChecked = false;
             Button_PreheatON.IsEnabled = false;
