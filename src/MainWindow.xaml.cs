@@ -60,8 +60,8 @@ namespace RalriRa
         char ETX = (char)0x03; // Конец текста    
         char EOT = (char)0x04;
         char ENQ = (char)0x05; // Запрос 
-        char XON = (char)0x12;
-        char XOF = (char)0x13;
+        char START_BCC = (char)0x12; // Check byte of the start frame "#30001"+ETX
+        char STOP_BCC = (char)0x13; // Check byte of the stop frame "#30000"+ETX
 
         DispatcherTimer dispatcherTimer = new DispatcherTimer();
 
@@ -382,7 +382,7 @@ namespace RalriRa
             if (port.IsOpen)
             {
                 // Stops the controller before the port is closed on exit.
-                port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30000" + ETX.ToString() + XOF.ToString());
+                port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30000" + ETX.ToString() + STOP_BCC.ToString());
                 port.Close();
                 port.Dispose();
             }
@@ -696,7 +696,8 @@ namespace RalriRa
 
         /// <summary>
         /// Switches the controller to current_profile, then sends the start frame. The start frame
-        /// ends with XON and not with a computed check byte. After starting, it begins a new plot.
+        /// ends with START_BCC, its check byte worked out in advance. After starting, it begins a
+        /// new plot.
         /// </summary>
         private void Start()
         {
@@ -736,7 +737,7 @@ namespace RalriRa
                 for (int i = 0; i < 5; i++)
                 {
                     write_ok = false;
-                    port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30001" + ETX.ToString() + XON.ToString());
+                    port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30001" + ETX.ToString() + START_BCC.ToString());
                     if (write_ok) { i = 5; }
                 }
                 reading_answer = false;
@@ -832,7 +833,7 @@ namespace RalriRa
                 for (int i = 0; i < 5; i++)
                 {
                     write_ok = false;
-                    port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30001" + ETX.ToString() + XON.ToString());
+                    port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30001" + ETX.ToString() + START_BCC.ToString());
                     if (write_ok) { i = 5; }
                     Thread.Sleep(50);
                 }
@@ -940,7 +941,7 @@ namespace RalriRa
                 for (int i = 0; i < 5; i++)
                 {
                     write_ok = false;
-                    port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30000" + ETX.ToString() + XOF.ToString());
+                    port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30000" + ETX.ToString() + STOP_BCC.ToString());
                     if (write_ok) { i = 5; }
                 }
                 reading_answer = false;
@@ -1050,7 +1051,7 @@ namespace RalriRa
                     running = Convert.ToBoolean(outgoingdatafloat);
                     running = false;
                     reading_answer = true;
-                    port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30000" + ETX.ToString() + XOF.ToString());
+                    port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30000" + ETX.ToString() + STOP_BCC.ToString());
                     reading_answer = false;
                     MessageBox.Show("Stop from controller!", "Alert", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 }
@@ -1064,7 +1065,7 @@ namespace RalriRa
                         running = Convert.ToBoolean(outgoingdatafloat);
 
                         reading_answer = true;
-                        port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30000" + ETX.ToString() + XOF.ToString());
+                        port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30000" + ETX.ToString() + STOP_BCC.ToString());
                         reading_answer = false;
                         running = false;
                     }
@@ -1108,7 +1109,7 @@ namespace RalriRa
             for (int i = 0; i < 5; i++)
                 {
                     write_ok = false;
-                    port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30000" + ETX.ToString() + XOF.ToString());
+                    port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30000" + ETX.ToString() + STOP_BCC.ToString());
                     if (write_ok)
                     {
                         i = 5;
