@@ -1001,7 +1001,7 @@ namespace RalriRa
                     write_ok = true;
                 }
                 //IF BCC is валидный then receive
-                if (CalCheckSum(buffer, bytes) && reading_answer == false && incoming.StartsWith(((char)0x02).ToString()))
+                if (CalCheckSum(buffer, bytes) && reading_answer == false && incoming.StartsWith(STX.ToString()))
                 {
                     ResponseData(incoming);
                     have_connection = true;
@@ -1013,34 +1013,34 @@ namespace RalriRa
         {
             double outgoingdatafloat = 0;
 
-            int start = incoming.IndexOf(((char)0x02).ToString());
+            int start = incoming.IndexOf(STX.ToString());
 
             if (start != 0)
             {
                 return;
             }
-            int end = incoming.IndexOf(((char)0x03).ToString());
+            int end = incoming.IndexOf(ETX.ToString());
             string convertincomingdata = incoming.Substring(start + 3, end - (start + 3));
             outgoingdatafloat = Convert.ToDouble(convertincomingdata.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
 
-            if (incoming.StartsWith(((char)0x02).ToString() + "PV"))
+            if (incoming.StartsWith(STX.ToString() + "PV"))
             {
                 P1 = outgoingdatafloat;
             }
 
-            if (incoming.StartsWith(((char)0x02).ToString() + "P2"))
+            if (incoming.StartsWith(STX.ToString() + "P2"))
             {
                 P2 = outgoingdatafloat;
             }
 
-            if (incoming.StartsWith(((char)0x02).ToString() + "SP"))
+            if (incoming.StartsWith(STX.ToString() + "SP"))
             {
                 // A set point of exactly 250 is shown and plotted as 0.
                 if (outgoingdatafloat == 250) { outgoingdatafloat = 0; }
                 SP = outgoingdatafloat;
             }
 
-            if (incoming.StartsWith(((char)0x02).ToString() + "#3"))
+            if (incoming.StartsWith(STX.ToString() + "#3"))
             {
                 // A "#3" reply of 0 while running counts as a stop from the controller only after
                 // p_time passes 5, which is 2.5 s of run time. Before that, a 0 from the
