@@ -253,7 +253,7 @@ namespace RalriRa
                     Canvas_graph.Width = 100 + p_time;
                 }
                 // Расширение графика если перед стартом, профиль длинее чем экран
-                else if (!running == true && profile_width > Canvas_graph.ActualHeight * (ViewBox_for_Canvas.ActualWidth / ViewBox_for_Canvas.ActualHeight) - 100)
+                else if (!running && profile_width > Canvas_graph.ActualHeight * (ViewBox_for_Canvas.ActualWidth / ViewBox_for_Canvas.ActualHeight) - 100)
                 {
                     Canvas_graph.Width = 100 + profile_width;
                 }
@@ -878,7 +878,7 @@ namespace RalriRa
         /// </summary>
         private void CreateProfile()
         {
-            if (!running == true && reading_answer == false && profile_set == false)
+            if (!running && reading_answer == false && profile_set == false)
             {
                 polyLine_profile.Points.Clear();
                 polyGon_profile.Points.Clear();
@@ -897,10 +897,10 @@ namespace RalriRa
                 {
                     if (profileArray[0, i] > 0)
                     {
-                        thisPointTime = TotalTimeProfile + (Math.Abs((double)profileArray[1, i] - thisPointTemp) / (double)profileArray[0, i]);
+                        thisPointTime = TotalTimeProfile + (Math.Abs(profileArray[1, i] - thisPointTemp) / profileArray[0, i]);
 
-                        thisPointTemp = (double)profileArray[1, i];
-                        TotalTimeProfile = thisPointTime + (double)profileArray[2, i];
+                        thisPointTemp = profileArray[1, i];
+                        TotalTimeProfile = thisPointTime + profileArray[2, i];
 
                         polyLine_profile.Points.Add(new System.Windows.Point((2 * thisPointTime) + 60, (thisPointTemp * 2) + 40));
                         polyLine_profile.Points.Add(new System.Windows.Point((2 * TotalTimeProfile) + 60, (thisPointTemp * 2) + 40));
@@ -1048,7 +1048,6 @@ namespace RalriRa
                 // once.
                 if (running == true && p_time > 5 && Convert.ToBoolean(outgoingdatafloat) == false)
                 {
-                    running = Convert.ToBoolean(outgoingdatafloat);
                     running = false;
                     reading_answer = true;
                     port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30000" + ETX.ToString() + STOP_BCC.ToString());
@@ -1075,19 +1074,19 @@ namespace RalriRa
             if (incoming[1] == 'r')
             {
                 int row = Convert.ToInt32(Convert.ToString(incoming[2])) - 1;
-                profileArray[0, row] = Convert.ToDouble(outgoingdatafloat);
+                profileArray[0, row] = outgoingdatafloat;
                 indata_count += 1;
             }
             if (incoming[1] == 'l')
             {
                 int row = Convert.ToInt32(Convert.ToString(incoming[2])) - 1;
-                profileArray[1, row] = Convert.ToDouble(outgoingdatafloat);
+                profileArray[1, row] = outgoingdatafloat;
                 indata_count += 1;
             }
             if (incoming[1] == 't')
             {
                 int row = Convert.ToInt32(Convert.ToString(incoming[2])) - 1;
-                profileArray[2, row] = Convert.ToDouble(outgoingdatafloat);
+                profileArray[2, row] = outgoingdatafloat;
                 indata_count += 1;
             }
         }
