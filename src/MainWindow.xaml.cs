@@ -1011,7 +1011,7 @@ namespace RalriRa
 
         public void ResponseData(string incoming)
         {
-            double outgoingdatafloat = 0;
+            double incoming_value = 0;
 
             int start = incoming.IndexOf(STX.ToString());
 
@@ -1021,23 +1021,23 @@ namespace RalriRa
             }
             int end = incoming.IndexOf(ETX.ToString());
             string convertincomingdata = incoming.Substring(start + 3, end - (start + 3));
-            outgoingdatafloat = Convert.ToDouble(convertincomingdata.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
+            incoming_value = Convert.ToDouble(convertincomingdata.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
 
             if (incoming.StartsWith(STX.ToString() + "PV"))
             {
-                P1 = outgoingdatafloat;
+                P1 = incoming_value;
             }
 
             if (incoming.StartsWith(STX.ToString() + "P2"))
             {
-                P2 = outgoingdatafloat;
+                P2 = incoming_value;
             }
 
             if (incoming.StartsWith(STX.ToString() + "SP"))
             {
                 // A set point of exactly 250 is shown and plotted as 0.
-                if (outgoingdatafloat == 250) { outgoingdatafloat = 0; }
-                SP = outgoingdatafloat;
+                if (incoming_value == 250) { incoming_value = 0; }
+                SP = incoming_value;
             }
 
             if (incoming.StartsWith(STX.ToString() + "#3"))
@@ -1046,7 +1046,7 @@ namespace RalriRa
                 // p_time passes 5, which is 2.5 s of run time. Before that, a 0 from the
                 // controller is ignored, so a reply from before the start cannot end the run at
                 // once.
-                if (running == true && p_time > 5 && Convert.ToBoolean(outgoingdatafloat) == false)
+                if (running == true && p_time > 5 && Convert.ToBoolean(incoming_value) == false)
                 {
                     running = false;
                     reading_answer = true;
@@ -1059,9 +1059,9 @@ namespace RalriRa
                     // The controller reports that it is running while this program has neither a
                     // run nor a preheat in progress. The program sends it the stop frame, and
                     // running stays false.
-                    if (running == false && preheating == false && Convert.ToBoolean(outgoingdatafloat))
+                    if (running == false && preheating == false && Convert.ToBoolean(incoming_value))
                     {
-                        running = Convert.ToBoolean(outgoingdatafloat);
+                        running = Convert.ToBoolean(incoming_value);
 
                         reading_answer = true;
                         port.Write(EOT.ToString() + "0011" + STX.ToString() + "#30000" + ETX.ToString() + STOP_BCC.ToString());
@@ -1074,19 +1074,19 @@ namespace RalriRa
             if (incoming[1] == 'r')
             {
                 int row = Convert.ToInt32(Convert.ToString(incoming[2])) - 1;
-                profileArray[0, row] = outgoingdatafloat;
+                profileArray[0, row] = incoming_value;
                 indata_count += 1;
             }
             if (incoming[1] == 'l')
             {
                 int row = Convert.ToInt32(Convert.ToString(incoming[2])) - 1;
-                profileArray[1, row] = outgoingdatafloat;
+                profileArray[1, row] = incoming_value;
                 indata_count += 1;
             }
             if (incoming[1] == 't')
             {
                 int row = Convert.ToInt32(Convert.ToString(incoming[2])) - 1;
-                profileArray[2, row] = outgoingdatafloat;
+                profileArray[2, row] = incoming_value;
                 indata_count += 1;
             }
         }

@@ -774,20 +774,20 @@ namespace RalriRa
         /// </summary>
         public void ResponseData(string incoming)
         {
-            double test = 0;
-            int k = incoming.IndexOf("\x02");
-            if (k != 0) { return; }
-            int k2 = incoming.IndexOf("\x03");
+            double incoming_value = 0;
+            int start = incoming.IndexOf("\x02");
+            if (start != 0) { return; }
+            int end = incoming.IndexOf("\x03");
             string indataString;
             // Skips STX and the two key characters. For example, STX "t1" "180" ETX gives "180".
-            indataString = incoming.Substring(k + 3, k2 - (k + 3));
-            test = Convert.ToDouble(indataString.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
+            indataString = incoming.Substring(start + 3, end - (start + 3));
+            incoming_value = Convert.ToDouble(indataString.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
             indata_count++;
             // Setting _HB.Value here raises _HB_ValueChanged, which sends the value straight back
             // to the device as a write.
             if (incoming.StartsWith("\x02" + "Hb"))
             {
-                _HB.Value = (int)test;
+                _HB.Value = (int)incoming_value;
             }
             // The r1 reply is the first of each full read, so it clears all stage ticks before the
             // per-stage replies tick them again.
@@ -801,10 +801,10 @@ namespace RalriRa
                 checkBox_stage_6.IsChecked = false;
                 checkBox_stage_7.IsChecked = false;
                 checkBox_stage_8.IsChecked = false;
-                _r1.Value = test;
+                _r1.Value = incoming_value;
                 // A rate of exactly -0.01 marks a stage as unused. Any other rate, including 0,
                 // ticks that stage.
-                if (test != -0.01)
+                if (incoming_value != -0.01)
                 {
                     checkBox_stage_1.IsChecked = true;
                     _r1.IsEnabled = true;
@@ -814,16 +814,16 @@ namespace RalriRa
             }
             if (incoming.StartsWith("\x02" + "l1"))
             {
-                _l1.Value = (int)test;
+                _l1.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "t1"))
             {
-                _t1.Value = (int)test;
+                _t1.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "r2"))
             {
-                _r2.Value = test;
-                if (test != -0.01)
+                _r2.Value = incoming_value;
+                if (incoming_value != -0.01)
                 {
                     checkBox_stage_2.IsChecked = true;
                     _r2.IsEnabled = true;
@@ -833,16 +833,16 @@ namespace RalriRa
             }
             if (incoming.StartsWith("\x02" + "l2"))
             {
-                _l2.Value = (int)test;
+                _l2.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "t2"))
             {
-                _t2.Value = (int)test;
+                _t2.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "r3"))
             {
-                _r3.Value = test;
-                if (test != -0.01)
+                _r3.Value = incoming_value;
+                if (incoming_value != -0.01)
                 {
                     checkBox_stage_3.IsChecked = true;
                     _r3.IsEnabled = true;
@@ -852,16 +852,16 @@ namespace RalriRa
             }
             if (incoming.StartsWith("\x02" + "l3"))
             {
-                _l3.Value = (int)test;
+                _l3.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "t3"))
             {
-                _t3.Value = (int)test;
+                _t3.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "r4"))
             {
-                _r4.Value = test;
-                if (test != -0.01)
+                _r4.Value = incoming_value;
+                if (incoming_value != -0.01)
                 {
                     checkBox_stage_4.IsChecked = true;
                     _r4.IsEnabled = true;
@@ -871,16 +871,16 @@ namespace RalriRa
             }
             if (incoming.StartsWith("\x02" + "l4"))
             {
-                _l4.Value = (int)test;
+                _l4.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "t4"))
             {
-                _t4.Value = (int)test;
+                _t4.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "r5"))
             {
-                _r5.Value = test;
-                if (test != -0.01)
+                _r5.Value = incoming_value;
+                if (incoming_value != -0.01)
                 {
                     checkBox_stage_5.IsChecked = true;
                     _r5.IsEnabled = true;
@@ -890,16 +890,16 @@ namespace RalriRa
             }
             if (incoming.StartsWith("\x02" + "l5"))
             {
-                _l5.Value = (int)test;
+                _l5.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "t5"))
             {
-                _t5.Value = (int)test;
+                _t5.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "r6"))
             {
-                _r6.Value = test;
-                if (test != -0.01)
+                _r6.Value = incoming_value;
+                if (incoming_value != -0.01)
                 {
                     checkBox_stage_6.IsChecked = true;
                     _r6.IsEnabled = true;
@@ -909,16 +909,16 @@ namespace RalriRa
             }
             if (incoming.StartsWith("\x02" + "l6"))
             {
-                _l6.Value = (int)test;
+                _l6.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "t6"))
             {
-                _t6.Value = (int)test;
+                _t6.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "r7"))
             {
-                _r7.Value = test;
-                if (test != -0.01)
+                _r7.Value = incoming_value;
+                if (incoming_value != -0.01)
                 {
                     checkBox_stage_7.IsChecked = true;
                     _r7.IsEnabled = true;
@@ -928,16 +928,16 @@ namespace RalriRa
             }
             if (incoming.StartsWith("\x02" + "l7"))
             {
-                _l7.Value = (int)test;
+                _l7.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "t7"))
             {
-                _t7.Value = (int)test;
+                _t7.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "r8"))
             {
-                _r8.Value = test;
-                if (test != -0.01)
+                _r8.Value = incoming_value;
+                if (incoming_value != -0.01)
                 {
                     checkBox_stage_8.IsChecked = true;
                     _r8.IsEnabled = true;
@@ -947,11 +947,11 @@ namespace RalriRa
             }
             if (incoming.StartsWith("\x02" + "l8"))
             {
-                _l8.Value = (int)test;
+                _l8.Value = (int)incoming_value;
             }
             if (incoming.StartsWith("\x02" + "t8"))
             {
-                _t8.Value = (int)test;
+                _t8.Value = (int)incoming_value;
             }
         }
 
