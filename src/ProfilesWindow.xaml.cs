@@ -17,7 +17,7 @@ namespace RalriRa
         char STX = (char)0x02;
         char ETX = (char)0x03;
         char EOT = (char)0x04;
-        char ENQR = (char)0x05;
+        char ENQ = (char)0x05;
         private int send_ok = 0;
 
         public ProfilesWindow(SerialPort port)
@@ -52,7 +52,7 @@ namespace RalriRa
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             SetProfileStart?.Invoke(this, EventArgs.Empty);
-            port.Write(EOT + "0011Hb" + ENQR);
+            port.Write(EOT + "0011Hb" + ENQ);
             GetAnswer();
             SetProfileEnd?.Invoke(this, EventArgs.Empty);
         }
@@ -96,7 +96,7 @@ namespace RalriRa
             System.Threading.Thread.Sleep(100);
             port.DiscardOutBuffer();
             port.DiscardInBuffer();
-            port.Write(EOT + "0011Hb" + ENQR);
+            port.Write(EOT + "0011Hb" + ENQ);
             GetAnswer();
             System.Threading.Thread.Sleep(100);
             SetProfileEnd?.Invoke(this, EventArgs.Empty);
@@ -683,53 +683,53 @@ namespace RalriRa
                     indata_count = 0;
                     // Read request: EOT, "0011", the two-character key, then ENQ, with no STX and
                     // no check byte. The reply is handled in GetAnswer and ResponseData.
-                    port.Write(EOT + "0011r1" + ENQR);
+                    port.Write(EOT + "0011r1" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011l1" + ENQR);
+                    port.Write(EOT + "0011l1" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011t1" + ENQR);
+                    port.Write(EOT + "0011t1" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011r2" + ENQR);
+                    port.Write(EOT + "0011r2" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011l2" + ENQR);
+                    port.Write(EOT + "0011l2" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011t2" + ENQR);
+                    port.Write(EOT + "0011t2" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011r3" + ENQR);
+                    port.Write(EOT + "0011r3" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011l3" + ENQR);
+                    port.Write(EOT + "0011l3" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011t3" + ENQR);
+                    port.Write(EOT + "0011t3" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011r4" + ENQR);
+                    port.Write(EOT + "0011r4" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011l4" + ENQR);
+                    port.Write(EOT + "0011l4" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011t4" + ENQR);
+                    port.Write(EOT + "0011t4" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011r5" + ENQR);
+                    port.Write(EOT + "0011r5" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011l5" + ENQR);
+                    port.Write(EOT + "0011l5" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011t5" + ENQR);
+                    port.Write(EOT + "0011t5" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011r6" + ENQR);
+                    port.Write(EOT + "0011r6" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011l6" + ENQR);
+                    port.Write(EOT + "0011l6" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011t6" + ENQR);
+                    port.Write(EOT + "0011t6" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011r7" + ENQR);
+                    port.Write(EOT + "0011r7" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011l7" + ENQR);
+                    port.Write(EOT + "0011l7" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011t7" + ENQR);
+                    port.Write(EOT + "0011t7" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011r8" + ENQR);
+                    port.Write(EOT + "0011r8" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011l8" + ENQR);
+                    port.Write(EOT + "0011l8" + ENQ);
                     GetAnswer();
-                    port.Write(EOT + "0011t8" + ENQR);
+                    port.Write(EOT + "0011t8" + ENQ);
                     GetAnswer();
                     System.Threading.Thread.Sleep(100);
                     // All 24 fields parsed, so the retry loop stops. Otherwise the channel select
@@ -764,7 +764,7 @@ namespace RalriRa
             }
             // InString stays empty when the checksum fails, so the test is false and nothing is
             // parsed.
-            if (InString.StartsWith("\x02")) { ResponseData(InString); }
+            if (InString.StartsWith(STX.ToString())) { ResponseData(InString); }
         }
 
         /// <summary>
@@ -775,9 +775,9 @@ namespace RalriRa
         public void ResponseData(string incoming)
         {
             double incoming_value = 0;
-            int start = incoming.IndexOf("\x02");
+            int start = incoming.IndexOf(STX.ToString());
             if (start != 0) { return; }
-            int end = incoming.IndexOf("\x03");
+            int end = incoming.IndexOf(ETX.ToString());
             string indataString;
             // Skips STX and the two key characters. For example, STX "t1" "180" ETX gives "180".
             indataString = incoming.Substring(start + 3, end - (start + 3));
@@ -785,13 +785,13 @@ namespace RalriRa
             indata_count++;
             // Setting _HB.Value here raises _HB_ValueChanged, which sends the value straight back
             // to the device as a write.
-            if (incoming.StartsWith("\x02" + "Hb"))
+            if (incoming.StartsWith(STX + "Hb"))
             {
                 _HB.Value = (int)incoming_value;
             }
             // The r1 reply is the first of each full read, so it clears all stage ticks before the
             // per-stage replies tick them again.
-            if (incoming.StartsWith("\x02" + "r1"))
+            if (incoming.StartsWith(STX + "r1"))
             {
                 checkBox_stage_1.IsChecked = false;
                 checkBox_stage_2.IsChecked = false;
@@ -812,15 +812,15 @@ namespace RalriRa
                     _t1.IsEnabled = true;
                 }
             }
-            if (incoming.StartsWith("\x02" + "l1"))
+            if (incoming.StartsWith(STX + "l1"))
             {
                 _l1.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "t1"))
+            if (incoming.StartsWith(STX + "t1"))
             {
                 _t1.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "r2"))
+            if (incoming.StartsWith(STX + "r2"))
             {
                 _r2.Value = incoming_value;
                 if (incoming_value != -0.01)
@@ -831,15 +831,15 @@ namespace RalriRa
                     _t2.IsEnabled = true;
                 }
             }
-            if (incoming.StartsWith("\x02" + "l2"))
+            if (incoming.StartsWith(STX + "l2"))
             {
                 _l2.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "t2"))
+            if (incoming.StartsWith(STX + "t2"))
             {
                 _t2.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "r3"))
+            if (incoming.StartsWith(STX + "r3"))
             {
                 _r3.Value = incoming_value;
                 if (incoming_value != -0.01)
@@ -850,15 +850,15 @@ namespace RalriRa
                     _t3.IsEnabled = true;
                 }
             }
-            if (incoming.StartsWith("\x02" + "l3"))
+            if (incoming.StartsWith(STX + "l3"))
             {
                 _l3.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "t3"))
+            if (incoming.StartsWith(STX + "t3"))
             {
                 _t3.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "r4"))
+            if (incoming.StartsWith(STX + "r4"))
             {
                 _r4.Value = incoming_value;
                 if (incoming_value != -0.01)
@@ -869,15 +869,15 @@ namespace RalriRa
                     _t4.IsEnabled = true;
                 }
             }
-            if (incoming.StartsWith("\x02" + "l4"))
+            if (incoming.StartsWith(STX + "l4"))
             {
                 _l4.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "t4"))
+            if (incoming.StartsWith(STX + "t4"))
             {
                 _t4.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "r5"))
+            if (incoming.StartsWith(STX + "r5"))
             {
                 _r5.Value = incoming_value;
                 if (incoming_value != -0.01)
@@ -888,15 +888,15 @@ namespace RalriRa
                     _t5.IsEnabled = true;
                 }
             }
-            if (incoming.StartsWith("\x02" + "l5"))
+            if (incoming.StartsWith(STX + "l5"))
             {
                 _l5.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "t5"))
+            if (incoming.StartsWith(STX + "t5"))
             {
                 _t5.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "r6"))
+            if (incoming.StartsWith(STX + "r6"))
             {
                 _r6.Value = incoming_value;
                 if (incoming_value != -0.01)
@@ -907,15 +907,15 @@ namespace RalriRa
                     _t6.IsEnabled = true;
                 }
             }
-            if (incoming.StartsWith("\x02" + "l6"))
+            if (incoming.StartsWith(STX + "l6"))
             {
                 _l6.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "t6"))
+            if (incoming.StartsWith(STX + "t6"))
             {
                 _t6.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "r7"))
+            if (incoming.StartsWith(STX + "r7"))
             {
                 _r7.Value = incoming_value;
                 if (incoming_value != -0.01)
@@ -926,15 +926,15 @@ namespace RalriRa
                     _t7.IsEnabled = true;
                 }
             }
-            if (incoming.StartsWith("\x02" + "l7"))
+            if (incoming.StartsWith(STX + "l7"))
             {
                 _l7.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "t7"))
+            if (incoming.StartsWith(STX + "t7"))
             {
                 _t7.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "r8"))
+            if (incoming.StartsWith(STX + "r8"))
             {
                 _r8.Value = incoming_value;
                 if (incoming_value != -0.01)
@@ -945,11 +945,11 @@ namespace RalriRa
                     _t8.IsEnabled = true;
                 }
             }
-            if (incoming.StartsWith("\x02" + "l8"))
+            if (incoming.StartsWith(STX + "l8"))
             {
                 _l8.Value = (int)incoming_value;
             }
-            if (incoming.StartsWith("\x02" + "t8"))
+            if (incoming.StartsWith(STX + "t8"))
             {
                 _t8.Value = (int)incoming_value;
             }
