@@ -162,10 +162,10 @@ namespace RalriRa
             dispatcherTimer.Start();
             CompositionTarget.Rendering += CompositionTarget_Rendering;
 
-            Loaded += MyWindow_Loaded;
+            Loaded += MainWindow_Loaded;
         }
 
-        private void MyWindow_Loaded(object sender, RoutedEventArgs e)
+        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             if (RalriRa.Properties.Settings.Default.Auto_connect == true)
             {
@@ -390,7 +390,7 @@ namespace RalriRa
             Environment.Exit(1);
         }
 
-        private void MenuItem_Click(object sender, RoutedEventArgs e)
+        private void ProfilesItem_Click(object sender, RoutedEventArgs e)
         {
             var prof = new ProfilesWindow(port);
             prof.SetProfileStart += Profiles_SetProfileStart;
@@ -400,7 +400,7 @@ namespace RalriRa
             prof.ShowDialog();
         }
 
-        private void MenuItem_Click_1(object sender, RoutedEventArgs e)
+        private void AdvancedItem_Click(object sender, RoutedEventArgs e)
         {
             var adv = new AdvancedWindow(port);
             adv.SetProfileStart += Profiles_SetProfileStart;
@@ -411,7 +411,7 @@ namespace RalriRa
         }
 
         // O программе
-        private void MenuItem_Click_2(object sender, RoutedEventArgs e)
+        private void AboutItem_Click(object sender, RoutedEventArgs e)
         {
             var about = new AboutWindow();
             about.Owner = this;
