@@ -289,7 +289,7 @@ namespace RalriRa
             }
         }
 
-        private void button_Click(object sender, RoutedEventArgs e)
+        private void button_ReadParameters_Click(object sender, RoutedEventArgs e)
         {
             getParameters();
         }

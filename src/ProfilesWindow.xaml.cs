@@ -110,7 +110,7 @@ namespace RalriRa
         {
             if (_prof_num.SelectedItem == null)
             {
-                button.IsEnabled = false;
+                button_WriteProfile.IsEnabled = false;
                 textBox_profileName.IsEnabled = false;
 
                 checkBox_stage_1.IsEnabled = false;
@@ -132,7 +132,7 @@ namespace RalriRa
             }
             else
             {
-                button.IsEnabled = true;
+                button_WriteProfile.IsEnabled = true;
                 textBox_profileName.IsEnabled = true;
                 checkBox_stage_1.IsEnabled = true;
                 checkBox_stage_2.IsEnabled = true;
@@ -342,7 +342,7 @@ namespace RalriRa
 
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void button_WriteProfile_Click(object sender, RoutedEventArgs e)
         {
             _HB.IsEnabled = false;
             SetProfileStart?.Invoke(this, EventArgs.Empty);
