@@ -60,7 +60,7 @@ namespace RalriRa
             // Without Save the values last only until the application exits.
             Properties.Settings.Default.Save();
 
-            label_SavedSetiings.Visibility = Visibility.Visible;
+            label_SavedSettings.Visibility = Visibility.Visible;
         }
     }
 }
