@@ -248,19 +248,19 @@ namespace RalriRa
                 /************** График Canvas_graph **************/
 
                 // Расширение графика если P времени подошло к краю графика
-                if (p_time > Canvas_graph.ActualHeight * (ViewBox_for_Canvas.ActualWidth / ViewBox_for_Canvas.ActualHeight) - 100)
+                if (p_time > Canvas_graph.ActualHeight * (Grid_for_Canvas.ActualWidth / Grid_for_Canvas.ActualHeight) - 100)
                 {
                     Canvas_graph.Width = 100 + p_time;
                 }
                 // Расширение графика если перед стартом, профиль длинее чем экран
-                else if (!running && profile_width > Canvas_graph.ActualHeight * (ViewBox_for_Canvas.ActualWidth / ViewBox_for_Canvas.ActualHeight) - 100)
+                else if (!running && profile_width > Canvas_graph.ActualHeight * (Grid_for_Canvas.ActualWidth / Grid_for_Canvas.ActualHeight) - 100)
                 {
                     Canvas_graph.Width = 100 + profile_width;
                 }
                 // Стандартный размер графика
                 else
                 {
-                    Canvas_graph.Width = Canvas_graph.ActualHeight * (ViewBox_for_Canvas.ActualWidth / ViewBox_for_Canvas.ActualHeight);
+                    Canvas_graph.Width = Canvas_graph.ActualHeight * (Grid_for_Canvas.ActualWidth / Grid_for_Canvas.ActualHeight);
                 }
 
                 /************** END *********************/
